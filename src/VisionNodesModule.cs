@@ -79,6 +79,10 @@ public class VisionNodesModule : IModule
         services.AddSingletonAlias<IParamOptionsProvider, CameraOptionsProvider>();
         services.AddSingleton<VisionTemplateResourceResolver>();
         services.AddSingletonAlias<IResourceResolver, VisionTemplateResourceResolver>();
+        services.AddSingleton<CalibrationResourceProvider>();
+        services.AddSingletonAlias<IResourceProvider, CalibrationResourceProvider>();
+        services.AddSingleton<VisionTemplateResourceProvider>();
+        services.AddSingletonAlias<IResourceProvider, VisionTemplateResourceProvider>();
 
         // 注册服务层
         services.AddSingleton<VisionCalibrationStore>();

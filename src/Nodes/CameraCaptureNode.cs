@@ -2,10 +2,8 @@ using SDM.Plugin.SDK.Registration;
 using SDM.Core.Abstractions;
 using SDM.Flow.Abstractions;
 using SDM.Flow.Abstractions.Metadata;
-using SDM.Flow.Abstractions.PortResolution;
 using SDM.Flow.Abstractions.Values;
 using SDM.Flow.Models;
-using SDM.Variable.Models;
 using SDM.Vision.Abstractions;
 using SDM.Vision.Models;
 

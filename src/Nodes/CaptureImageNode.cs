@@ -4,7 +4,6 @@ using SDM.Flow.Abstractions;
 using SDM.Flow.Abstractions.Metadata;
 using SDM.Flow.Abstractions.Values;
 using SDM.Flow.Models;
-using SDM.Variable.Models;
 using SDM.Vision.Abstractions;
 
 namespace Plugin.FlowNodes.Vision.Nodes;

@@ -138,7 +138,7 @@ namespace Plugin.FlowNodes.Vision.Nodes
                 context.SetVariable(key + "_Circle", circle);
                 context.SetVariable(key + "_Radius", circle.Radius);
             }
-            if (region.Shape == VisionRegionShape.RotatedRectangle)
+            if (region.Shape == VisionRegionShape.RotatedRect)
             {
                 // The rotated rectangle is rebuilt from the bounds' center, width and height plus
                 // the region angle, so it matches the stored region rather than the raw

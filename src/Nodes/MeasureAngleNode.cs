@@ -1,12 +1,12 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Flow.Abstractions.Values;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Flow.Abstractions.Metadata;
-using BRAVANIA.Flow.Models;
-using BRAVANIA.Plugin.SDK.Registration;
+using SDM.Core.Abstractions;
+using SDM.Flow.Abstractions.Values;
+using SDM.Flow.Abstractions;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.Flow.Models;
+using SDM.Plugin.SDK.Registration;
 
 namespace Plugin.FlowNodes.Vision.Nodes;
 

@@ -1,6 +1,6 @@
-using BRAVANIA.Flow.Abstractions.Values;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Vision.Models;
+using SDM.Flow.Abstractions.Values;
+using SDM.Flow.Abstractions;
+using SDM.Vision.Models;
 
 namespace Plugin.FlowNodes.Vision.Nodes;
 
@@ -17,9 +17,9 @@ internal static class MeasurementVariableWriter
         bool success,
         string message,
         VisionRegion searchRegion,
-        VisionLine? line,
-        VisionCircle? circle,
-        VisionRotatedRect? rotatedRect)
+        VisionLine? line = null,
+        VisionCircle? circle = null,
+        VisionRotatedRect? rotatedRect = null)
     {
         // An empty target means the caller wanted no output, so nothing is written, not even the
         // failure state.

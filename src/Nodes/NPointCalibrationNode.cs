@@ -53,7 +53,7 @@ public sealed class NPointCalibrationNode : FlowNodeBase
     {
         // The node replaces the default ports with separate Success and Failure outputs, so the
         // result can be routed according to whether the solve succeeded.
-        _inputPorts.Add(new FlowPort("In", typeof(object), required: true));
+        _inputPorts.Add(new FlowPort("In", typeof(object), isRequired: true));
 
         _outputPorts.Add(new FlowPort("Success", typeof(object)));
         _outputPorts.Add(new FlowPort("Failure", typeof(object)));

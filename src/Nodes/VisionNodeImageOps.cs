@@ -1,8 +1,8 @@
 using System.Linq;
 
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Flow.Abstractions.Values;
-using BRAVANIA.Vision.Models;
+using SDM.Flow.Abstractions;
+using SDM.Flow.Abstractions.Values;
+using SDM.Vision.Models;
 
 namespace Plugin.FlowNodes.Vision.Nodes;
 

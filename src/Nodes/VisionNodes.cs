@@ -1,9 +1,6 @@
 using Plugin.FlowNodes.Vision.Services;
 using System.Diagnostics.CodeAnalysis;
 using SDM.Flow.Abstractions;
-using SDM.Flow.Abstractions.Attributes;
-using SDM.Flow.Abstractions.Interfaces;
-using SDM.Flow.Abstractions.Style.Helpers;
 using SDM.Flow.Abstractions.Values;
 using SDM.Vision.Models;
 using System.Globalization;
@@ -207,7 +204,7 @@ internal static class VisionGeometryNodeHelpers
                 VisionRegionShape.Circle => VisionOverlayGraphicType.Circle,
                 VisionRegionShape.RotatedRect => VisionOverlayGraphicType.RotatedRect,
                 VisionRegionShape.Polygon => VisionOverlayGraphicType.Polygon,
-                _ => VisionOverlayGraphicType.Rect,
+                _ => VisionOverlayGraphicType.Rectangle,
             },
             Bounds = region.Bounds,
             Circle = region.Shape == VisionRegionShape.Circle ? new VisionCircle(region.Bounds.Center, region.Bounds.Width / 2) : default,

@@ -6,14 +6,14 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.UI.Controls;
-using BRAVANIA.UI.Foundation.Localization;
-using BRAVANIA.UI.Foundation.Mvvm;
-using BRAVANIA.Vision.Abstractions;
-using BRAVANIA.Vision.Algorithms.Calibration;
-using BRAVANIA.Vision.Models;
+using SDM.Core.Abstractions;
+using SDM.Plugin.SDK.Registration;
+using SDM.UI.Controls;
+using SDM.UI.Foundation.Localization;
+using SDM.UI.Foundation.Mvvm;
+using SDM.Vision.Abstractions;
+using SDM.Vision.Algorithms.Calibration;
+using SDM.Vision.Models;
 
 namespace Plugin.FlowNodes.Vision.ViewModels;
 
