@@ -1,22 +1,23 @@
 using Plugin.FlowNodes.Vision.Nodes;
-using SDM.Flow.Abstractions.Values;
-using SDM.Host;
 using Xunit;
 
 namespace Plugin.FlowNodes.Vision.Tests;
 
-public class NodeTests
+public class GeometryNodeTests
 {
     [Fact]
     public async Task DistancePP_measures_between_two_points()
     {
-        var context = new FlowContext();
-        var node = new DistancePPNode { P1X = 0, P1Y = 0, P2X = 6, P2Y = 8, ResultVariable = new ResourceValue("Variable", "d") };
+        using var host = new TestHost();
+        var node = host.Resolve<DistancePPNode>();
+        node.P2X = 6;
+        node.P2Y = 8;
+        node.ResultVariable = TestHost.Var("d");
 
-        var result = await node.ExecuteAsync(context);
+        var result = await node.ExecuteAsync(host.Context);
 
         Assert.True(result.Success);
-        Assert.Equal(10d, context.GetVariable<double>("d"));
-        Assert.Equal(3d, context.GetVariable<double>("d_CenterX"));
+        Assert.Equal(10d, host.Context.GetVariable<double>("d"));
+        Assert.Equal(3d, host.Context.GetVariable<double>("d_CenterX"));
     }
 }

@@ -1,0 +1,40 @@
+using System.Reflection;
+using Plugin.FlowNodes.Vision.Example;
+using Plugin.FlowNodes.Vision.Providers;
+using Plugin.FlowNodes.Vision.Services;
+using SDM.Core.Resources;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.Plugin.SDK;
+using SDM.Vision.Abstractions;
+using Xunit;
+
+namespace Plugin.FlowNodes.Vision.Tests;
+
+public class HostTests
+{
+    [Fact]
+    public void Module_registers_every_node_and_service()
+    {
+        using var host = new TestHost(plugins: []);
+
+        foreach (var type in VisionHost.NodeTypes.Values.Where(type => type.GetConstructors()[0].GetParameters().All(p => p.ParameterType != typeof(ITemplateLibrary))))
+            Assert.IsType(type, host.Container.Resolve(type));
+        Assert.Equal(39, VisionHost.NodeTypes.Count);
+        Assert.IsType<VisionCalibrationStore>(host.Resolve<ICalibrationStore>());
+        Assert.Same(host.Resolve<VisionDisplayService>(), host.Resolve<VisionDisplayService>());
+        Assert.IsType<CameraOptionsProvider>(Assert.Single(host.Resolve<IEnumerable<IParamOptionsProvider>>()));
+        Assert.Single(host.Resolve<IEnumerable<ISdmRuntimeParticipant>>());
+    }
+
+    [Fact]
+    public async Task Participant_without_backend_names_the_missing_capability()
+    {
+        using var host = new TestHost(plugins: []);
+        var participant = Assert.Single(host.Resolve<IEnumerable<ISdmRuntimeParticipant>>());
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => participant.InitializeAsync(CancellationToken.None));
+
+        Assert.Contains(nameof(IImageCodec), error.Message);
+        Assert.Equal(RuntimeCriticality.Optional, participant.Descriptor.Criticality);
+    }
+}
