@@ -1,6 +1,7 @@
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Plugin.Vision.Algorithm.OpenCv;
 using Prism.Ioc;
 using SDM.Core.Abstractions;
 using SDM.Flow.Abstractions;
@@ -38,6 +39,7 @@ public static class VisionHost
         services.AddSingleton<IStoragePathService>(new StoragePathService(Path.Combine(baseDirectory, flow.DataPath)));
         services.AddSingleton<IFileStorageService, FileStorageService>();
         services.AddSingleton<IPluginCatalog>(new PluginCatalog(flow.Plugins));
+        if (flow.Plugins.Contains(VisionBackendRegistration.PluginId)) services.AddVisionBackend();
         var cameraFolders = flow.Cameras.ToDictionary(pair => pair.Key, pair => Path.Combine(baseDirectory, pair.Value));
         services.AddSingleton<IVisionSystem>(provider => new FolderVisionSystem(cameraFolders, provider.GetService<IImageCodec>()));
 

@@ -15,12 +15,15 @@ public class HostTests
     [Fact]
     public void Module_registers_every_node_and_service()
     {
-        using var host = new TestHost(plugins: []);
+        using var host = new TestHost();
 
-        foreach (var type in VisionHost.NodeTypes.Values.Where(type => type.GetConstructors()[0].GetParameters().All(p => p.ParameterType != typeof(ITemplateLibrary))))
+        foreach (var type in VisionHost.NodeTypes.Values)
             Assert.IsType(type, host.Container.Resolve(type));
         Assert.Equal(39, VisionHost.NodeTypes.Count);
+        Assert.Equal(2, host.Resolve<IEnumerable<IResourceProvider>>().Count());
+        Assert.Equal(["Calibration", "VisionTemplate"], host.Resolve<IEnumerable<IResourceResolver>>().Select(r => r.ResourceId).Order());
         Assert.IsType<VisionCalibrationStore>(host.Resolve<ICalibrationStore>());
+        Assert.IsType<VisionTemplateLibrary>(host.Resolve<ITemplateLibrary>());
         Assert.Same(host.Resolve<VisionDisplayService>(), host.Resolve<VisionDisplayService>());
         Assert.IsType<CameraOptionsProvider>(Assert.Single(host.Resolve<IEnumerable<IParamOptionsProvider>>()));
         Assert.Single(host.Resolve<IEnumerable<ISdmRuntimeParticipant>>());
