@@ -55,5 +55,9 @@ public class DeviceTests
         Assert.Equal(2, ((CapturedImage)first.Data!).Width);
         Assert.Equal("Cam1", host.Context.GetVariable<CapturedImage>("img")!.CameraId);
         Assert.Equal(3, ((CapturedImage)second.Data!).Width);
+
+        connect.Mode = "Disconnect";
+        Assert.True((await connect.ExecuteAsync(host.Context)).Success);
+        Assert.Contains("未连接", (await capture.ExecuteAsync(host.Context)).Message);
     }
 }

@@ -1,4 +1,4 @@
-using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
 using Plugin.FlowNodes.Vision.Example;
 using Plugin.FlowNodes.Vision.Providers;
 using Plugin.FlowNodes.Vision.Services;
@@ -6,6 +6,7 @@ using SDM.Core.Resources;
 using SDM.Flow.Abstractions.Metadata;
 using SDM.Plugin.SDK;
 using SDM.Vision.Abstractions;
+using SDM.Vision.Models;
 using Xunit;
 
 namespace Plugin.FlowNodes.Vision.Tests;
@@ -39,5 +40,27 @@ public class HostTests
 
         Assert.Contains(nameof(IImageCodec), error.Message);
         Assert.Equal(RuntimeCriticality.Optional, participant.Descriptor.Criticality);
+    }
+
+    [Fact]
+    public async Task Participant_accepts_one_backend_and_refuses_two_implementations()
+    {
+        using var host = new TestHost();
+        await Assert.Single(host.Resolve<IEnumerable<ISdmRuntimeParticipant>>()).InitializeAsync(CancellationToken.None);
+
+        host.Container.Populate(new ServiceCollection().AddSingleton<IImagePreprocessor, SecondPreprocessor>());
+        var participant = Assert.Single(host.Resolve<IEnumerable<ISdmRuntimeParticipant>>());
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => participant.InitializeAsync(CancellationToken.None));
+
+        Assert.Contains(typeof(SecondPreprocessor).FullName!, error.Message);
+    }
+
+    /// <summary>A second implementation of a capability, as a second backend would register.</summary>
+    private sealed class SecondPreprocessor : IImagePreprocessor
+    {
+        public CapturedImage ConvertPixelFormat(CapturedImage image, VisionImagePixelFormat pixelFormat) => image;
+        public CapturedImage Blur(CapturedImage image, double sigma) => image;
+        public CapturedImage Crop(CapturedImage image, VisionRegion region) => image;
+        public CapturedImage Threshold(CapturedImage image, int threshold, int maxValue) => image;
     }
 }
