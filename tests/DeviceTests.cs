@@ -55,6 +55,7 @@ public class DeviceTests
         Assert.Equal(2, ((CapturedImage)first.Data!).Width);
         Assert.Equal("Cam1", host.Context.GetVariable<CapturedImage>("img")!.CameraId);
         Assert.Equal(3, ((CapturedImage)second.Data!).Width);
+        Assert.Equal("Success", second.Port);
 
         connect.Mode = "Disconnect";
         Assert.True((await connect.ExecuteAsync(host.Context)).Success);

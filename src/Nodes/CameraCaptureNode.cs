@@ -36,8 +36,7 @@ public class CameraCaptureNode : FlowNodeBase
 
     protected override void InitializePorts()
     {
-        // These ports replace the base defaults, yet success is returned on "Out", which is not
-        // declared here.
+        // These ports replace the base defaults, so success is returned on "Success".
         _inputPorts.Add(new FlowPort("In", typeof(object), isRequired: true));
         _outputPorts.Add(new FlowPort("Success", typeof(object), isRequired: false));
         _outputPorts.Add(new FlowPort("Failure", typeof(object), isRequired: false));
@@ -69,7 +68,7 @@ public class CameraCaptureNode : FlowNodeBase
             if (!ResultVariable.IsEmpty)
                 ImageNodeVariables.Set(context, context.ResolveVariableName(ResultVariable, string.Empty), image);
             Logger?.Debug($"Camera captured: {image.Width}x{image.Height}");
-            return Success(image, "Out");
+            return Success(image, "Success");
         }
         catch (OperationCanceledException)
         {

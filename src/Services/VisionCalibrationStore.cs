@@ -157,7 +157,7 @@ public sealed class VisionCalibrationStore : ICalibrationStore
         // A stored CreatedAt equal to default(DateTime) counts as missing and is replaced with
         // now, and so is a record not yet in the index, so a resave keeps the first creation time
         // only when one was really set.
-        info.CreatedAt = existing?.CreatedAt == default ? now : existing?.CreatedAt ?? now;
+        info.CreatedAt = existing is null || existing.CreatedAt == default ? now : existing.CreatedAt;
         info.ModifiedAt = now;
         // Paths always come from the Id, so ResultPath and TemplateDirectory passed in by the
         // caller are overwritten; a record can never point its files outside its own directory.

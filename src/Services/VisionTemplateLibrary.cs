@@ -192,7 +192,7 @@ public sealed class VisionTemplateLibrary : ITemplateLibrary
         var now = DateTime.Now;
         // A default CreatedAt is treated as unset and replaced with now, as in the calibration
         // store.
-        saved.CreatedAt = existing?.CreatedAt == default ? now : existing?.CreatedAt ?? now;
+        saved.CreatedAt = existing is null || existing.CreatedAt == default ? now : existing.CreatedAt;
         saved.ModifiedAt = now;
 
         var templateDirectory = GetTemplateDirectory(saved.Id);
