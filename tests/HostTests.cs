@@ -59,7 +59,7 @@ public class HostTests
     private sealed class SecondPreprocessor : IImagePreprocessor
     {
         public CapturedImage ConvertPixelFormat(CapturedImage image, VisionImagePixelFormat pixelFormat) => image;
-        public CapturedImage Blur(CapturedImage image, double sigma) => image;
+        public CapturedImage Blur(CapturedImage image, double radius) => image;
         public CapturedImage Crop(CapturedImage image, VisionRegion region) => image;
         public CapturedImage Threshold(CapturedImage image, int threshold, int maxValue) => image;
     }

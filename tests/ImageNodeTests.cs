@@ -56,7 +56,7 @@ public class ImageNodeTests
     public async Task ImageConvert_turns_color_into_gray()
     {
         using var host = new TestHost();
-        host.Put("bgr", new CapturedImage { Width = 1, Height = 1, Channels = 3, BitsPerPixel = 24, PixelFormat = VisionImagePixelFormat.Bgr24, Data = [0, 0, 255] });
+        host.Put("bgr", new CapturedImage { Width = 1, Height = 1, Channels = 3, BitsPerPixel = 8, PixelFormat = VisionImagePixelFormat.Bgr24, Data = [0, 0, 255] });
         var node = host.Resolve<ImageConvertNode>();
         node.InputImage = TestHost.Var("bgr");
         node.OutputImage = TestHost.Var("gray");
@@ -67,21 +67,21 @@ public class ImageNodeTests
     }
 
     [Fact]
-    public async Task ImageFilter_softens_a_hard_step()
+    public async Task ImageFilter_leaves_a_dot_at_kernel_1_and_spreads_it_over_3x3_at_kernel_3()
     {
         using var host = new TestHost();
-        host.Put("img", Step);
+        var dot = host.Put("img", TestHost.Gray(9, 9, (x, y) => x == 4 && y == 4 ? 255 : 0));
         var node = host.Resolve<ImageFilterNode>();
         node.InputImage = TestHost.Var("img");
         node.OutputImage = TestHost.Var("soft");
-        node.KernelSize = 5;
+        node.KernelSize = 1;
+        Assert.Equal(dot.Data, ((CapturedImage)(await node.ExecuteAsync(host.Context)).Data!).Data);
 
-        Assert.True((await node.ExecuteAsync(host.Context)).Success);
-
-        var row = host.Context.GetVariable<CapturedImage>("soft")!.Data.Take(40).ToArray();
-        Assert.InRange(row[19], 11, 199);
-        Assert.InRange(row[20], 11, 199);
-        Assert.Equal(10, row[0]);
+        node.KernelSize = 3;
+        var soft = ((CapturedImage)(await node.ExecuteAsync(host.Context)).Data!).Data;
+        var spread = Enumerable.Range(0, 81).Where(i => soft[i] > 0).ToArray();
+        Assert.Equal([30, 31, 32, 39, 40, 41, 48, 49, 50], spread);
+        Assert.InRange(soft[40], 1, 254);
     }
 
     [Fact]
@@ -161,6 +161,11 @@ public class ImageOperationTests
         normalize.OutputImage = TestHost.Var("out");
         Assert.Equal([0, 127, 255], (await RunAsync(host, normalize)).Data);
         Assert.Equal((byte)50, host.Context.GetVariable<byte>("out_SourceMin"));
+
+        var codec = host.Resolve<IImageCodec>();
+        await codec.SaveAsync(new CapturedImage { Width = 1, Height = 1, Channels = 3, BitsPerPixel = 8, PixelFormat = VisionImagePixelFormat.Bgr24, Data = [0, 0, 255] }, host.PathOf("red.png"));
+        host.Put("img", await codec.LoadAsync(host.PathOf("red.png")));
+        Assert.Equal([255 - 76], (await RunAsync(host, invert)).Data);
     }
 
     [Fact]

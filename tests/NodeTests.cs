@@ -144,9 +144,11 @@ public class GeometryNodeTests
         Assert.Equal(30d, host.Context.GetVariable<double>("roi_Radius"));
 
         node.RoiType = "RotatedRectangle";
-        node.AngleInDegrees = 30;
+        (node.CenterX, node.CenterY, node.Width, node.Height, node.AngleInDegrees) = (100, 80, 100, 40, 30);
         Assert.True((await node.ExecuteAsync(host.Context)).Success);
-        Assert.Equal(30d, host.Context.GetVariable<VisionRotatedRect>("roi_RotatedRect").AngleInDegrees);
+        var rect = host.Context.GetVariable<VisionRotatedRect>("roi_RotatedRect");
+        Assert.Equal((100, 80, 100, 40, 30), (Math.Round(rect.Center.X, 6), Math.Round(rect.Center.Y, 6), Math.Round(rect.Width, 6), Math.Round(rect.Height, 6), rect.AngleInDegrees));
+        Assert.Equal(rect, host.Context.GetVariable<VisionOverlayGraphic>("roi_Overlay")!.RotatedRect);
 
         node.RoiType = "Polygon";
         node.PointsText = "0,0;10,0";

@@ -46,9 +46,9 @@ internal static class VisionNodeImageOps
             var o = i * channels;
             // Bgr24 and Bgra32 store blue first, so blue and red offsets are swapped; every other
             // format with three or more channels is read as red first.
-            var b = image.PixelFormat is VisionImagePixelFormat.Bgr24 or VisionImagePixelFormat.Bgra32 ? image.Data[o + 2] : image.Data[o];
+            var r = image.PixelFormat is VisionImagePixelFormat.Bgr24 or VisionImagePixelFormat.Bgra32 ? image.Data[o + 2] : image.Data[o];
             var g = image.Data[o + 1];
-            var r = image.PixelFormat is VisionImagePixelFormat.Bgr24 or VisionImagePixelFormat.Bgra32 ? image.Data[o] : image.Data[o + 2];
+            var b = image.PixelFormat is VisionImagePixelFormat.Bgr24 or VisionImagePixelFormat.Bgra32 ? image.Data[o] : image.Data[o + 2];
             // BT.601 luma weights summing to 1.0, so the rounded result stays within 0 to 255;
             // e.g. r=255, g=0, b=0 gives 76.
             dst.Data[i] = (byte)Math.Clamp((int)Math.Round(r * 0.299 + g * 0.587 + b * 0.114), 0, 255);

@@ -208,7 +208,7 @@ internal static class VisionGeometryNodeHelpers
             },
             Bounds = region.Bounds,
             Circle = region.Shape == VisionRegionShape.Circle ? new VisionCircle(region.Bounds.Center, region.Bounds.Width / 2) : default,
-            RotatedRect = region.Shape == VisionRegionShape.RotatedRect ? new VisionRotatedRect(region.Bounds.Center, region.Bounds.Width, region.Bounds.Height, region.AngleInDegrees) : default,
+            RotatedRect = region.Shape == VisionRegionShape.RotatedRect ? new VisionRotatedRect(region.Bounds.Center, Distance(region.Points[0], region.Points[1]), Distance(region.Points[1], region.Points[2]), region.AngleInDegrees) : default,
             Points = region.Points,
         };
     }

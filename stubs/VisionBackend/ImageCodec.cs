@@ -13,7 +13,7 @@ namespace Plugin.Vision.Algorithm.OpenCv;
 
 public sealed class ImageCodec : IImageCodec
 {
-    /// <summary>8-bit sources whose pixels are all gray load as Gray8, all others as Bgr24.</summary>
+    /// <summary>8-bit sources whose pixels are all gray load as Gray8, all others as Bgr24; BitsPerPixel is the bit depth of a channel, 8.</summary>
     public async Task<CapturedImage> LoadAsync(string path, CancellationToken cancellationToken = default)
     {
         var info = await Image.IdentifyAsync(path, cancellationToken)
@@ -42,7 +42,7 @@ public sealed class ImageCodec : IImageCodec
             Width = image.Width,
             Height = image.Height,
             Channels = channels,
-            BitsPerPixel = channels * 8,
+            BitsPerPixel = 8,
             PixelFormat = gray ? VisionImagePixelFormat.Gray8 : VisionImagePixelFormat.Bgr24,
             Data = data,
             SourcePath = Path.GetFullPath(path),

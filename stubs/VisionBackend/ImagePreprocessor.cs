@@ -13,12 +13,16 @@ public sealed class ImagePreprocessor : IImagePreprocessor
         return ToGray8(image);
     }
 
-    /// <summary>Separable Gaussian with the given sigma, edges repeated; each channel on its own.</summary>
-    public CapturedImage Blur(CapturedImage image, double sigma)
+    /// <summary>
+    /// Separable Gaussian over the whole pixels within the radius (1.5 gives 3×3, under 1 leaves the
+    /// image as it is), with OpenCV's default sigma for that kernel size; edges repeated; each channel on its own.
+    /// </summary>
+    public CapturedImage Blur(CapturedImage image, double radius)
     {
-        if (sigma <= 0) return Copy(image, image.Width, image.Height, image.Data.ToArray());
-        var radius = (int)Math.Ceiling(3 * sigma);
-        var kernel = Enumerable.Range(-radius, 2 * radius + 1).Select(i => Math.Exp(-i * i / (2 * sigma * sigma))).ToArray();
+        var halfWidth = (int)Math.Floor(radius);
+        if (halfWidth <= 0) return Copy(image, image.Width, image.Height, image.Data.ToArray());
+        var sigma = 0.3 * (halfWidth - 1) + 0.8;
+        var kernel = Enumerable.Range(-halfWidth, 2 * halfWidth + 1).Select(i => Math.Exp(-i * i / (2 * sigma * sigma))).ToArray();
         var sum = kernel.Sum();
         int width = image.Width, height = image.Height, channels = Math.Max(1, image.Channels);
         var horizontal = new double[image.Data.Length];
@@ -27,8 +31,8 @@ public sealed class ImagePreprocessor : IImagePreprocessor
                 for (var c = 0; c < channels; c++)
                 {
                     var value = 0d;
-                    for (var k = -radius; k <= radius; k++)
-                        value += kernel[k + radius] * image.Data[(y * width + Math.Clamp(x + k, 0, width - 1)) * channels + c];
+                    for (var k = -halfWidth; k <= halfWidth; k++)
+                        value += kernel[k + halfWidth] * image.Data[(y * width + Math.Clamp(x + k, 0, width - 1)) * channels + c];
                     horizontal[(y * width + x) * channels + c] = value / sum;
                 }
 
@@ -38,8 +42,8 @@ public sealed class ImagePreprocessor : IImagePreprocessor
                 for (var c = 0; c < channels; c++)
                 {
                     var value = 0d;
-                    for (var k = -radius; k <= radius; k++)
-                        value += kernel[k + radius] * horizontal[(Math.Clamp(y + k, 0, height - 1) * width + x) * channels + c];
+                    for (var k = -halfWidth; k <= halfWidth; k++)
+                        value += kernel[k + halfWidth] * horizontal[(Math.Clamp(y + k, 0, height - 1) * width + x) * channels + c];
                     data[(y * width + x) * channels + c] = (byte)Math.Clamp(Math.Round(value / sum), 0, 255);
                 }
 
