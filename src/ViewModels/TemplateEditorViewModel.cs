@@ -249,8 +249,9 @@ public sealed class TemplateEditorViewModel : ObservableObject
             ImagePath = fileName;
             // A new image invalidates all ROIs, overlays and match results drawn against the old
             // one, so they are cleared only after the load succeeds; a failed load keeps the
-            // previous image and its state.
+            // previous image and its state; the selection is reset with the regions.
             Regions.Clear();
+            SelectedRegion = null;
             Overlays.Clear();
             Matches.Clear();
             StatusText = string.Format(SDM.UI.Foundation.Localization.Loc.T("Vision.StatusImageLoadedFormat", "已加载图像 {0}"), Path.GetFileName(fileName));
