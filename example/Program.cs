@@ -2,6 +2,7 @@ using System.Collections;
 using Newtonsoft.Json;
 using Plugin.FlowNodes.Vision.Example;
 using Plugin.FlowNodes.Vision.Services;
+using SDM.Flow.Abstractions;
 using SDM.Host;
 using SDM.Vision.Models;
 
@@ -23,25 +24,31 @@ container.Resolve<VisionDisplayService>().FramePublished += (_, frame) => Consol
 
 var context = new FlowContext();
 var exitCode = 0;
-for (var i = 0; i < flow.Steps.Count; i++)
+// Like the host, each step keeps one node for all runs of the flow.
+var nodes = new FlowNodeBase?[flow.Steps.Count];
+for (var run = 1; run <= flow.Runs && exitCode == 0; run++)
 {
-    var step = flow.Steps[i];
-    try
+    if (flow.Runs > 1) Console.WriteLine($"第 {run} 次运行:");
+    for (var i = 0; i < flow.Steps.Count; i++)
     {
-        var node = VisionHost.CreateNode(container, step);
-        var result = await node.ExecuteAsync(context);
-        Console.WriteLine(result.Success
-            ? $"步骤 {i + 1} {step.Node}: 成功 -> {result.Port}: {Format(result.Data)}"
-            : $"步骤 {i + 1} {step.Node}: 失败: {result.Message}");
-        if (!result.Success) exitCode = 1;
-    }
-    catch (Exception ex)
-    {
-        Console.WriteLine($"步骤 {i + 1} {step.Node}: 失败: {ex.Message}");
-        exitCode = 1;
-    }
+        var step = flow.Steps[i];
+        try
+        {
+            var node = nodes[i] ??= VisionHost.CreateNode(container, step);
+            var result = await node.ExecuteAsync(context);
+            Console.WriteLine(result.Success
+                ? $"步骤 {i + 1} {step.Node}: 成功 -> {result.Port}: {Format(result.Data)}"
+                : $"步骤 {i + 1} {step.Node}: 失败: {result.Message}");
+            if (!result.Success) exitCode = 1;
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"步骤 {i + 1} {step.Node}: 失败: {ex.Message}");
+            exitCode = 1;
+        }
 
-    if (exitCode != 0) break;
+        if (exitCode != 0) break;
+    }
 }
 
 foreach (var participant in participants) await participant.StopAsync(CancellationToken.None);

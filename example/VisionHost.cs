@@ -9,17 +9,20 @@ using SDM.Flow.Abstractions.Metadata;
 using SDM.Flow.Abstractions.Values;
 using SDM.Host;
 using SDM.Plugin.SDK;
+using SDM.UI.Foundation;
 using SDM.Vision.Abstractions;
 
 namespace Plugin.FlowNodes.Vision.Example;
 
-/// <summary>A flow file: the enabled plug-ins, the data folder, the cameras and the steps to run.</summary>
+/// <summary>A flow file: the enabled plug-ins, the data folder, the cameras, the steps to run and how often.</summary>
 public sealed class FlowFile
 {
     public List<string> Plugins { get; set; } = [];
     public string DataPath { get; set; } = "data";
     public Dictionary<string, string> Cameras { get; set; } = [];
     public List<FlowStep> Steps { get; set; } = [];
+    /// <summary>How many times the steps run, one after another, in one flow context.</summary>
+    public int Runs { get; set; } = 1;
 }
 
 public sealed class FlowStep
@@ -38,6 +41,7 @@ public static class VisionHost
         services.AddSingleton<IJsonStore, JsonStore>();
         services.AddSingleton<IStoragePathService>(new StoragePathService(Path.Combine(baseDirectory, flow.DataPath)));
         services.AddSingleton<IFileStorageService, FileStorageService>();
+        services.AddSingleton<IFileDialogService, FileDialogService>();
         services.AddSingleton<IPluginCatalog>(new PluginCatalog(flow.Plugins));
         if (flow.Plugins.Contains(VisionBackendRegistration.PluginId)) services.AddVisionBackend();
         var cameraFolders = flow.Cameras.ToDictionary(pair => pair.Key, pair => Path.Combine(baseDirectory, pair.Value));

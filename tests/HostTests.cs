@@ -33,7 +33,7 @@ public class HostTests
     [Fact]
     public async Task Participant_without_backend_names_the_missing_capability()
     {
-        using var host = new TestHost(plugins: []);
+        using var host = new TestHost(plugins: ["Plugin.Vision.Algorithm.Halcon"]);
         var participant = Assert.Single(host.Resolve<IEnumerable<ISdmRuntimeParticipant>>());
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => participant.InitializeAsync(CancellationToken.None));

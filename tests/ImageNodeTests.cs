@@ -267,7 +267,7 @@ public class ImageOperationTests
     [Fact]
     public async Task Nodes_without_the_backend_fail_and_say_what_is_missing()
     {
-        using var host = new TestHost(plugins: []);
+        using var host = new TestHost(plugins: ["Plugin.Vision.Algorithm.Halcon"]);
         host.Put("img", TestHost.Gray(4, 4, (_, _) => 0));
         var filter = host.Resolve<ImageFilterNode>();
         filter.InputImage = TestHost.Var("img");
