@@ -140,10 +140,10 @@ namespace Plugin.FlowNodes.Vision.Nodes
             }
             if (region.Shape == VisionRegionShape.RotatedRect)
             {
-                // The rotated rectangle is rebuilt from the bounds' center, the side lengths between
-                // the region's corner points and the region angle, so it matches the stored region
-                // rather than the raw parameters.
-                context.SetVariable(key + "_RotatedRect", new VisionRotatedRect(region.Bounds.Center, VisionGeometryNodeHelpers.Distance(region.Points[0], region.Points[1]), VisionGeometryNodeHelpers.Distance(region.Points[1], region.Points[2]), region.AngleInDegrees));
+                // The overlay's rotated rectangle, rebuilt from the bounds' center, the side lengths
+                // between the region's corner points and the region angle, so it matches the stored
+                // region rather than the raw parameters.
+                context.SetVariable(key + "_RotatedRect", overlay.RotatedRect);
             }
         }
     }
