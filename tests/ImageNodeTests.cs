@@ -115,6 +115,15 @@ public class ImageNodeTests
         Assert.True((await node.ExecuteAsync(host.Context)).Success);
 
         Assert.Equal([0, 0, 200], host.Context.GetVariable<CapturedImage>("bin")!.Data);
+
+        // The other modes: inverted at 128, Otsu between 10 and 50, and each pixel against the mean of 10, 50 and 30.
+        foreach (var (type, pixels, expected) in new[] { ("BinaryInv", new[] { 127, 128, 129 }, new byte[] { 200, 200, 0 }), ("Otsu", [10, 50, 50], [0, 200, 200]), ("Adaptive", [10, 50, 30], [0, 200, 0]) })
+        {
+            host.Put("img", TestHost.Gray(3, 1, (x, _) => pixels[x]));
+            node.ThresholdType = type;
+            Assert.True((await node.ExecuteAsync(host.Context)).Success);
+            Assert.Equal(expected, host.Context.GetVariable<CapturedImage>("bin")!.Data);
+        }
     }
 }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Plugin.FlowNodes.Vision.Nodes;
 using SDM.Flow.Abstractions.Values;
 using SDM.Vision.Abstractions;
@@ -167,6 +168,9 @@ public class GeometryNodeTests
 
         Assert.Equal(90d, (double)(await node.ExecuteAsync(host.Context)).Data!, 9);
         Assert.Equal(Math.PI / 2, host.Context.GetVariable<double>("a_Rad"), 9);
+
+        (node.Point2X, node.Point2Y) = (1, 1);
+        Assert.Equal("点与中心重合，无法测量角度。", (await node.ExecuteAsync(host.Context)).Message);
     }
 
     [Fact]
@@ -201,9 +205,12 @@ public class CalibrationNodeTests
         using var host = new TestHost();
         var node = host.Resolve<NPointCalibrationNode>();
         node.Model = model;
-        node.PixelPoints = Text(Pixels.Take(count));
-        node.WorldPoints = Text(Pixels.Take(count).Select(Map));
+        // Half pixels written with '.' on a machine whose culture writes ',' as the decimal separator.
+        var pixels = Pixels.Take(count).Select(p => new VisionPoint(p.X + 0.5, p.Y)).ToList();
+        node.PixelPoints = Text(pixels);
+        node.WorldPoints = Text(pixels.Select(Map));
         node.ResultVariable = TestHost.Var("cal");
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 
         var result = await node.ExecuteAsync(host.Context);
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using SDM.Core.Abstractions;
@@ -55,9 +56,9 @@ namespace Plugin.FlowNodes.Vision.Nodes
         }
 
         /// <summary>
-        /// Thresholds the input after converting it to 8-bit grey. ThresholdType is only logged;
-        /// the call passes just the threshold value and the maximum value, so every mode runs the
-        /// same Threshold call.
+        /// Thresholds the input after converting it to 8-bit grey. Otsu takes the threshold value
+        /// from the image's histogram, Adaptive compares each pixel with the mean of its 11x11
+        /// neighbourhood, and BinaryInv swaps the two values of the binary result.
         /// </summary>
         public override Task<FlowNodeResult> ExecuteAsync(IFlowContext context, CancellationToken ct = default)
         {
@@ -78,10 +79,14 @@ namespace Plugin.FlowNodes.Vision.Nodes
                 // when the input already is one.
                 var sourceImage = EnsureGray8(inputImage, preprocessor);
 
-                CapturedImage resultImage = preprocessor.Threshold(
-                    sourceImage,
-                    ThresholdValue,
-                    MaxValue);
+                CapturedImage resultImage = ThresholdType == "Adaptive"
+                    ? AdaptiveThreshold(sourceImage, MaxValue)
+                    : preprocessor.Threshold(
+                        sourceImage,
+                        ThresholdType == "Otsu" ? OtsuThreshold(sourceImage.Data) : ThresholdValue,
+                        MaxValue);
+                if (ThresholdType == "BinaryInv")
+                    resultImage.Data = resultImage.Data.Select(value => value == 0 ? (byte)Math.Clamp(MaxValue, 0, 255) : (byte)0).ToArray();
 
                 // As with the crop node, storing is optional but the result is always returned on
                 // "Out".
@@ -114,6 +119,47 @@ namespace Plugin.FlowNodes.Vision.Nodes
                    image.BitsPerPixel == 8
                 ? image
                 : preprocessor.ConvertPixelFormat(image, VisionImagePixelFormat.Gray8);
+        }
+
+        /// <summary>The value that best separates the histogram into two classes (Otsu's method); the pixels at or below it form the dark class.</summary>
+        private static int OtsuThreshold(byte[] data)
+        {
+            var histogram = new long[256];
+            foreach (var value in data) histogram[value]++;
+            double total = data.Length, sum = 0, sumBelow = 0, countBelow = 0, bestVariance = -1;
+            for (var i = 0; i < 256; i++) sum += i * (double)histogram[i];
+            var best = 0;
+            for (var t = 0; t < 256; t++)
+            {
+                countBelow += histogram[t];
+                sumBelow += t * (double)histogram[t];
+                var countAbove = total - countBelow;
+                if (countBelow == 0 || countAbove == 0) continue;
+                var meanGap = sumBelow / countBelow - (sum - sumBelow) / countAbove;
+                var variance = countBelow * countAbove * meanGap * meanGap;
+                if (variance > bestVariance) { bestVariance = variance; best = t; }
+            }
+            return best;
+        }
+
+        /// <summary>A pixel above the mean of its 11x11 neighbourhood (cut at the image border) becomes maxValue, any other 0.</summary>
+        private static CapturedImage AdaptiveThreshold(CapturedImage gray, int maxValue)
+        {
+            const int radius = 5;
+            var w = gray.Width; var h = gray.Height;
+            var result = VisionNodeImageOps.CloneMetadata(gray);
+            result.Data = new byte[gray.Data.Length];
+            for (var y = 0; y < h; y++)
+            {
+                for (var x = 0; x < w; x++)
+                {
+                    long sum = 0; var count = 0;
+                    for (var ny = Math.Max(0, y - radius); ny <= Math.Min(h - 1, y + radius); ny++)
+                        for (var nx = Math.Max(0, x - radius); nx <= Math.Min(w - 1, x + radius); nx++) { sum += gray.Data[ny * w + nx]; count++; }
+                    result.Data[y * w + x] = gray.Data[y * w + x] * (long)count > sum ? (byte)Math.Clamp(maxValue, 0, 255) : (byte)0;
+                }
+            }
+            return result;
         }
     }
 }

@@ -61,8 +61,10 @@ public class MeasureAngleNode : FlowNodeBase
         double mag1 = Math.Sqrt(dx1 * dx1 + dy1 * dy1);
         double mag2 = Math.Sqrt(dx2 * dx2 + dy2 * dy2);
 
-        // If either point coincides with the center, a magnitude is zero and this divides by zero,
-        // giving NaN, which passes through the clamp and Acos unchanged.
+        // A point on the center has no direction, so there is no angle to measure.
+        if (mag1 == 0 || mag2 == 0)
+            return Task.FromResult(Failure("点与中心重合，无法测量角度。"));
+
         double cosAngle = dot / (mag1 * mag2);
         // Rounding can push the ratio slightly outside [-1, 1], where Acos returns NaN; clamping
         // keeps collinear rays at exactly 0 or 180 degrees.

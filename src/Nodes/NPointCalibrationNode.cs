@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -160,11 +161,11 @@ public sealed class NPointCalibrationNode : FlowNodeBase
         foreach (var part in parts)
         {
             var coord = part.Split([','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            // double.TryParse without a culture argument uses the current culture, so the decimal
-            // separator the parse accepts depends on the machine's culture setting.
+            // Coordinates are parsed with the invariant culture, so '.' is the decimal separator on
+            // every machine, whatever its culture setting.
             if (coord.Length != 2
-                || !double.TryParse(coord[0], out var x)
-                || !double.TryParse(coord[1], out var y))
+                || !double.TryParse(coord[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+                || !double.TryParse(coord[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
             {
                 throw new FormatException(name + " 点位格式错误：" + part);
             }

@@ -170,7 +170,7 @@ public sealed class CalibrationWorkbenchViewModel : ObservableObject
         {
             // Any decode failure is reported in StatusText, and the previous image and path are
             // kept.
-            var image = await _imageCodec.LoadAsync(path);
+            using var image = await _imageCodec.LoadAsync(path);
             PreviewImage = VisionWorkbenchImageHelper.ToBitmapSource(image);
             ImagePath    = path;
             // Each newly loaded image resets the view to fit-width.

@@ -244,8 +244,11 @@ public sealed class TemplateEditorViewModel : ObservableObject
 
         try
         {
-            _sourceImage = await _imageCodec.LoadAsync(fileName);
-            PreviewImage = VisionWorkbenchImageHelper.ToBitmapSource(_sourceImage);
+            var image = await _imageCodec.LoadAsync(fileName);
+            PreviewImage = VisionWorkbenchImageHelper.ToBitmapSource(image);
+            // The new image replaces (and releases) the old one only once its preview is made.
+            _sourceImage?.Dispose();
+            _sourceImage = image;
             ImagePath = fileName;
             // A new image invalidates all ROIs, overlays and match results drawn against the old
             // one, so they are cleared only after the load succeeds; a failed load keeps the
@@ -291,7 +294,7 @@ public sealed class TemplateEditorViewModel : ObservableObject
             // The shape is forced to rectangle before cropping, since saving is only enabled for
             // rectangle selections and the crop must produce a rectangular template image.
             region.Shape = VisionRegionShape.Rectangle;
-            var cropped = _preprocessor.Crop(_sourceImage, region);
+            using var cropped = _preprocessor.Crop(_sourceImage, region);
             await _imageCodec.SaveAsync(cropped, fileName);
             TemplatePath = fileName;
             StatusText = string.Format(SDM.UI.Foundation.Localization.Loc.T("Vision.StatusTemplateSavedFormat", "模板已保存: {0}"), Path.GetFileName(fileName));
