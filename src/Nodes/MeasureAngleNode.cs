@@ -14,34 +14,34 @@ namespace Plugin.FlowNodes.Vision.Nodes;
 [FlowNode("MeasureAngle", FlowNodeGroup.Vision, "测量角度", Icon = "Measure", IconAsset = "NodeAction.png")]
 public class MeasureAngleNode : FlowNodeBase
 {
-    [ParamAttribute(Label = "输入图像", Kind = ParamKind.Resource, Resource = "Variable", Group = "输入", Order = 0)]
+    [Param(Label = "输入图像", Kind = ParamKind.Resource, Resource = "Variable", Group = "输入", Order = 0)]
     public ResourceValue InputImage { get; set; } = ResourceValue.Empty;
 
-    [ParamAttribute(Label = "中心 X", Group = "ROI", Order = 1)]
-    [ParamRangeAttribute(0, 100000, Step = 1, Unit = "px")]
+    [Param(Label = "中心 X", Group = "ROI", Order = 1)]
+    [ParamRange(0, 100000, Step = 1, Unit = "px")]
     public double CenterX { get; set; } = 0;
 
-    [ParamAttribute(Label = "中心 Y", Group = "ROI", Order = 2)]
-    [ParamRangeAttribute(0, 100000, Step = 1, Unit = "px")]
+    [Param(Label = "中心 Y", Group = "ROI", Order = 2)]
+    [ParamRange(0, 100000, Step = 1, Unit = "px")]
     public double CenterY { get; set; } = 0;
 
-    [ParamAttribute(Label = "点1 X", Group = "ROI", Order = 3)]
-    [ParamRangeAttribute(0, 100000, Step = 1, Unit = "px")]
+    [Param(Label = "点1 X", Group = "ROI", Order = 3)]
+    [ParamRange(0, 100000, Step = 1, Unit = "px")]
     public double Point1X { get; set; } = 0;
 
-    [ParamAttribute(Label = "点1 Y", Group = "ROI", Order = 4)]
-    [ParamRangeAttribute(0, 100000, Step = 1, Unit = "px")]
+    [Param(Label = "点1 Y", Group = "ROI", Order = 4)]
+    [ParamRange(0, 100000, Step = 1, Unit = "px")]
     public double Point1Y { get; set; } = 0;
 
-    [ParamAttribute(Label = "点2 X", Group = "ROI", Order = 5)]
-    [ParamRangeAttribute(0, 100000, Step = 1, Unit = "px")]
+    [Param(Label = "点2 X", Group = "ROI", Order = 5)]
+    [ParamRange(0, 100000, Step = 1, Unit = "px")]
     public double Point2X { get; set; } = 0;
 
-    [ParamAttribute(Label = "点2 Y", Group = "ROI", Order = 6)]
-    [ParamRangeAttribute(0, 100000, Step = 1, Unit = "px")]
+    [Param(Label = "点2 Y", Group = "ROI", Order = 6)]
+    [ParamRange(0, 100000, Step = 1, Unit = "px")]
     public double Point2Y { get; set; } = 0;
 
-    [ParamAttribute(Label = "结果变量", Kind = ParamKind.Resource, Resource = "Variable", Group = "输出", Order = 7, Description = "角度(度)写入该变量")]
+    [Param(Label = "结果变量", Kind = ParamKind.Resource, Resource = "Variable", Group = "输出", Order = 7, Description = "角度(度)写入该变量")]
     public ResourceValue ResultVariable { get; set; } = ResourceValue.Empty;
 
     public MeasureAngleNode(ILogService? logger = null)

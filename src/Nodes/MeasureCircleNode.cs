@@ -18,26 +18,26 @@ public sealed class MeasureCircleNode : FlowNodeBase
 {
     private readonly IImageGeometryDetector? _imageGeometryDetector;
 
-    [ParamAttribute(Label = "输入图像", Kind = ParamKind.Resource, Resource = "Variable", Group = "输入", Order = 0, Required = true)]
+    [Param(Label = "输入图像", Kind = ParamKind.Resource, Resource = "Variable", Group = "输入", Order = 0, Required = true)]
     public ResourceValue InputImage { get; set; } = ResourceValue.Empty;
 
-    [ParamAttribute(Label = "中心 X", Group = "ROI", Order = 1)]
+    [Param(Label = "中心 X", Group = "ROI", Order = 1)]
     public double CenterX { get; set; }
 
-    [ParamAttribute(Label = "中心 Y", Group = "ROI", Order = 2)]
+    [Param(Label = "中心 Y", Group = "ROI", Order = 2)]
     public double CenterY { get; set; }
 
-    [ParamAttribute(Label = "最小半径", Group = "ROI", Order = 3)]
+    [Param(Label = "最小半径", Group = "ROI", Order = 3)]
     public double MinRadius { get; set; } = 10;
 
-    [ParamAttribute(Label = "最大半径", Group = "ROI", Order = 4)]
+    [Param(Label = "最大半径", Group = "ROI", Order = 4)]
     public double MaxRadius { get; set; } = 100;
 
-    [ParamAttribute(Label = "边缘阈值", Group = "阈值", Order = 5)]
-    [ParamRangeAttribute(0, 255, Step = 1)]
+    [Param(Label = "边缘阈值", Group = "阈值", Order = 5)]
+    [ParamRange(0, 255, Step = 1)]
     public int EdgeThreshold { get; set; } = 30;
 
-    [ParamAttribute(Label = "结果变量", Kind = ParamKind.Resource, Resource = "Variable", Group = "输出", Order = 6, Required = true)]
+    [Param(Label = "结果变量", Kind = ParamKind.Resource, Resource = "Variable", Group = "输出", Order = 6, Required = true)]
     public ResourceValue ResultVariable { get; set; } = ResourceValue.Empty;
 
     public MeasureCircleNode(ILogService? logger = null, IImageGeometryDetector? imageGeometryDetector = null)

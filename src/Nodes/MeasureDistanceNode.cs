@@ -18,30 +18,30 @@ public class MeasureDistanceNode : FlowNodeBase
 {
     private readonly IGeometryMeasurement? _geometryMeasurement;
 
-    [ParamAttribute(Label = "输入图像", Kind = ParamKind.Resource, Resource = "Variable", Group = "输入", Order = 0)]
+    [Param(Label = "输入图像", Kind = ParamKind.Resource, Resource = "Variable", Group = "输入", Order = 0)]
     public ResourceValue InputImage { get; set; } = ResourceValue.Empty;
 
-    [ParamAttribute(Label = "起点 X", Group = "ROI", Order = 1)]
-    [ParamRangeAttribute(0, 100000, Step = 1, Unit = "px")]
+    [Param(Label = "起点 X", Group = "ROI", Order = 1)]
+    [ParamRange(0, 100000, Step = 1, Unit = "px")]
     public double StartX { get; set; } = 0;
 
-    [ParamAttribute(Label = "起点 Y", Group = "ROI", Order = 2)]
-    [ParamRangeAttribute(0, 100000, Step = 1, Unit = "px")]
+    [Param(Label = "起点 Y", Group = "ROI", Order = 2)]
+    [ParamRange(0, 100000, Step = 1, Unit = "px")]
     public double StartY { get; set; } = 0;
 
-    [ParamAttribute(Label = "终点 X", Group = "ROI", Order = 3)]
-    [ParamRangeAttribute(0, 100000, Step = 1, Unit = "px")]
+    [Param(Label = "终点 X", Group = "ROI", Order = 3)]
+    [ParamRange(0, 100000, Step = 1, Unit = "px")]
     public double EndX { get; set; } = 0;
 
-    [ParamAttribute(Label = "终点 Y", Group = "ROI", Order = 4)]
-    [ParamRangeAttribute(0, 100000, Step = 1, Unit = "px")]
+    [Param(Label = "终点 Y", Group = "ROI", Order = 4)]
+    [ParamRange(0, 100000, Step = 1, Unit = "px")]
     public double EndY { get; set; } = 0;
 
-    [ParamAttribute(Label = "像素比例", Group = "参数", Order = 5, Description = "mm/pixel")]
-    [ParamRangeAttribute(0, 1000, Step = 0.001, Unit = "mm/px")]
+    [Param(Label = "像素比例", Group = "参数", Order = 5, Description = "mm/pixel")]
+    [ParamRange(0, 1000, Step = 0.001, Unit = "mm/px")]
     public double PixelRatio { get; set; } = 1.0;
 
-    [ParamAttribute(Label = "结果变量", Kind = ParamKind.Resource, Resource = "Variable", Group = "输出", Order = 6, Description = "实际距离写入该变量")]
+    [Param(Label = "结果变量", Kind = ParamKind.Resource, Resource = "Variable", Group = "输出", Order = 6, Description = "实际距离写入该变量")]
     public ResourceValue ResultVariable { get; set; } = ResourceValue.Empty;
 
     public MeasureDistanceNode(ILogService? logger = null, IGeometryMeasurement? geometryMeasurement = null)

@@ -19,29 +19,29 @@ public sealed class MeasureLineNode : FlowNodeBase
     private readonly IImageGeometryDetector? _imageGeometryDetector;
     private readonly IGeometryMeasurement? _geometryMeasurement;
 
-    [ParamAttribute(Label = "输入图像", Kind = ParamKind.Resource, Resource = "Variable", Group = "输入", Order = 0, Required = true)]
+    [Param(Label = "输入图像", Kind = ParamKind.Resource, Resource = "Variable", Group = "输入", Order = 0, Required = true)]
     public ResourceValue InputImage { get; set; } = ResourceValue.Empty;
 
-    [ParamAttribute(Label = "中心 X", Group = "ROI", Order = 1)]
+    [Param(Label = "中心 X", Group = "ROI", Order = 1)]
     public double CenterX { get; set; }
 
-    [ParamAttribute(Label = "中心 Y", Group = "ROI", Order = 2)]
+    [Param(Label = "中心 Y", Group = "ROI", Order = 2)]
     public double CenterY { get; set; }
 
-    [ParamAttribute(Label = "宽度", Group = "ROI", Order = 3)]
+    [Param(Label = "宽度", Group = "ROI", Order = 3)]
     public double Width { get; set; } = 100;
 
-    [ParamAttribute(Label = "高度", Group = "ROI", Order = 4)]
+    [Param(Label = "高度", Group = "ROI", Order = 4)]
     public double Height { get; set; } = 20;
 
-    [ParamAttribute(Label = "角度", Group = "ROI", Order = 5)]
+    [Param(Label = "角度", Group = "ROI", Order = 5)]
     public double AngleInDegrees { get; set; }
 
-    [ParamAttribute(Label = "边缘阈值", Group = "阈值", Order = 6)]
-    [ParamRangeAttribute(0, 255, Step = 1)]
+    [Param(Label = "边缘阈值", Group = "阈值", Order = 6)]
+    [ParamRange(0, 255, Step = 1)]
     public int EdgeThreshold { get; set; } = 30;
 
-    [ParamAttribute(Label = "结果变量", Kind = ParamKind.Resource, Resource = "Variable", Group = "输出", Order = 7, Required = true)]
+    [Param(Label = "结果变量", Kind = ParamKind.Resource, Resource = "Variable", Group = "输出", Order = 7, Required = true)]
     public ResourceValue ResultVariable { get; set; } = ResourceValue.Empty;
 
     public MeasureLineNode(
