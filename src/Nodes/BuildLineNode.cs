@@ -4,6 +4,7 @@ using SDM.Flow.Abstractions.Metadata;
 using SDM.Flow.Abstractions.Values;
 using SDM.Flow.Models;
 using SDM.Plugin.SDK.Registration;
+using SDM.Vision.Models;
 
 namespace Plugin.FlowNodes.Vision.Nodes;
 
@@ -107,17 +108,17 @@ public sealed class BuildLineNode : FlowNodeBase
             var line1 = VisionGeometryNodeHelpers.ResolveLine(
                 context,
                 Line1Variable,
-                new SDM.Vision.Models.VisionLine(
-                    new SDM.Vision.Models.VisionPoint(Line1StartX, Line1StartY),
-                    new SDM.Vision.Models.VisionPoint(Line1EndX, Line1EndY)));
+                new VisionLine(
+                    new VisionPoint(Line1StartX, Line1StartY),
+                    new VisionPoint(Line1EndX, Line1EndY)));
             // With both lines at their defaults, the two lines are parallel, so the default node
             // reports IsParallel=true.
             var line2 = VisionGeometryNodeHelpers.ResolveLine(
                 context,
                 Line2Variable,
-                new SDM.Vision.Models.VisionLine(
-                    new SDM.Vision.Models.VisionPoint(Line2StartX, Line2StartY),
-                    new SDM.Vision.Models.VisionPoint(Line2EndX, Line2EndY)));
+                new VisionLine(
+                    new VisionPoint(Line2StartX, Line2StartY),
+                    new VisionPoint(Line2EndX, Line2EndY)));
 
             // Parallel means TryIntersect found no intersection; the point it returns in that case
             // is still written to the outputs and logged, so consumers must check _Parallel before
@@ -179,7 +180,7 @@ public sealed record LineIntersectionResult
     /// <summary>
     /// 交点。
     /// </summary>
-    public required SDM.Vision.Models.VisionPoint Intersection { get; init; }
+    public required VisionPoint Intersection { get; init; }
 
     /// <summary>
     /// 是否平行。
@@ -194,10 +195,10 @@ public sealed record LineIntersectionResult
     /// <summary>
     /// 第一条线。
     /// </summary>
-    public required SDM.Vision.Models.VisionLine Line1 { get; init; }
+    public required VisionLine Line1 { get; init; }
 
     /// <summary>
     /// 第二条线。
     /// </summary>
-    public required SDM.Vision.Models.VisionLine Line2 { get; init; }
+    public required VisionLine Line2 { get; init; }
 }

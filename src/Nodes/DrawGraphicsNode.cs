@@ -103,9 +103,9 @@ namespace Plugin.FlowNodes.Vision.Nodes
 
                 Logger?.Debug($"叠加图形已输出: {GraphicType}, 颜色: {Color}, count={overlays.Count}");
 
-                return Task.FromResult(Success((object)graphic, "Out"));
+                return Task.FromResult(Success(graphic, "Out"));
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Logger?.Error($"绘制图形失败: {ex.Message}");
                 return Task.FromResult(Failure(ex.Message));

@@ -58,7 +58,7 @@ namespace Plugin.FlowNodes.Vision.Nodes
                 VisionNodeImageOps.SetImage(context, OutputImage, output);
                 // Any exception, such as a missing input variable, is caught below and reported as
                 // a node failure, not thrown to the flow.
-                return Task.FromResult(Success((object)output, "Out"));
+                return Task.FromResult(Success(output, "Out"));
             }
             catch (Exception ex)
             {

@@ -113,7 +113,7 @@ namespace Plugin.FlowNodes.Vision.Nodes
         /// Mode names are matched without regard to case. Any unrecognised value, including an
         /// empty one, falls through to Average.
         /// </summary>
-        private double ResolveDistance(VisionLine line1, VisionLine line2, System.Collections.Generic.IReadOnlyList<double> endpointDistances)
+        private double ResolveDistance(VisionLine line1, VisionLine line2, IReadOnlyList<double> endpointDistances)
         {
             // Infinite lines that are not parallel always intersect, so their distance is 0. When
             // parallel, one endpoint's distance stands for the whole gap.
@@ -121,9 +121,9 @@ namespace Plugin.FlowNodes.Vision.Nodes
                 return VisionGeometryNodeHelpers.AreParallel(line1, line2)
                     ? VisionGeometryNodeHelpers.PointToLineDistance(line1.Start, line2)
                     : 0;
-            if (string.Equals(ValueMode, "Min", StringComparison.OrdinalIgnoreCase)) return System.Linq.Enumerable.Min(endpointDistances);
-            if (string.Equals(ValueMode, "Max", StringComparison.OrdinalIgnoreCase)) return System.Linq.Enumerable.Max(endpointDistances);
-            return System.Linq.Enumerable.Average(endpointDistances);
+            if (string.Equals(ValueMode, "Min", StringComparison.OrdinalIgnoreCase)) return endpointDistances.Min();
+            if (string.Equals(ValueMode, "Max", StringComparison.OrdinalIgnoreCase)) return endpointDistances.Max();
+            return endpointDistances.Average();
         }
     }
 }

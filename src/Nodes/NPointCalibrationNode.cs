@@ -84,7 +84,7 @@ public sealed class NPointCalibrationNode : FlowNodeBase
             var worldPoints = pairs.Select(pair => (pair.WorldPoint.X, pair.WorldPoint.Y)).ToList();
             // Any Model value other than "NinePoint" (compared case-insensitively) uses the
             // four-point solver.
-            var result = string.Equals(Model, "NinePoint", System.StringComparison.OrdinalIgnoreCase)
+            var result = string.Equals(Model, "NinePoint", StringComparison.OrdinalIgnoreCase)
                 ? NPointCalibration.Calibrate9Point(pixelPoints, worldPoints)
                 : NPointCalibration.Calibrate4Point(pixelPoints, worldPoints);
 

@@ -7,6 +7,7 @@ using SDM.Flow.Abstractions.Metadata;
 using SDM.Flow.Abstractions.Values;
 using SDM.Flow.Models;
 using SDM.Plugin.SDK.Registration;
+using SDM.Vision.Models;
 
 namespace Plugin.FlowNodes.Vision.Nodes;
 
@@ -62,8 +63,8 @@ public sealed class RotateNewPointNode : FlowNodeBase
             ct.ThrowIfCancellationRequested();
             // Each point comes from its variable when one resolves, otherwise from the X/Y fields,
             // which act as the fallback.
-            var center = VisionGeometryNodeHelpers.ResolvePoint(context, CenterVariable, new SDM.Vision.Models.VisionPoint(CenterX, CenterY));
-            var source = VisionGeometryNodeHelpers.ResolvePoint(context, PointVariable, new SDM.Vision.Models.VisionPoint(PointX, PointY));
+            var center = VisionGeometryNodeHelpers.ResolvePoint(context, CenterVariable, new VisionPoint(CenterX, CenterY));
+            var source = VisionGeometryNodeHelpers.ResolvePoint(context, PointVariable, new VisionPoint(PointX, PointY));
             // InvertAngle flips the sign, e.g. 30 becomes -30, so the rotation direction can be
             // reversed without editing the angle.
             var angle = InvertAngle ? -AngleInDegrees : AngleInDegrees;

@@ -79,8 +79,7 @@ public class SaveImageNode : FlowNodeBase
     /// </summary>
     private static VisionImageFileFormat ResolveFormat(string format)
     {
-        var value = format.ToUpperInvariant();
-        return value switch
+        return format.ToUpperInvariant() switch
         {
             "BMP" => VisionImageFileFormat.Bmp,
             "JPG" or "JPEG" => VisionImageFileFormat.Jpg,

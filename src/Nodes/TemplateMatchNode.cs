@@ -61,8 +61,7 @@ public class TemplateMatchNode : FlowNodeBase
             // Template creation uses default options and the library is asked for at most one
             // match.
             var result = await library.MatchAsync(templateValue.Path, searchImage, new TemplateCreateOptions(), new TemplateMatchOptions { MinScore = MinScore, MaxCount = 1 }, ct);
-            var sorted = System.Linq.Enumerable.OrderByDescending(result.Matches, m => m.Score);
-            var best = System.Linq.Enumerable.FirstOrDefault(sorted);
+            var best = result.Matches.OrderByDescending(m => m.Score).FirstOrDefault();
 
             if (!ResultVariable.IsEmpty)
             {

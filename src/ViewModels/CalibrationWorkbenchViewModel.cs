@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -139,7 +140,7 @@ public sealed class CalibrationWorkbenchViewModel : ObservableObject
         point.PixelY = Math.Round(region.Y, 3);
         // The region label is the point's index in invariant culture, tying the on-image marker to
         // its table row.
-        region.Label = point.Index.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        region.Label = point.Index.ToString(CultureInfo.InvariantCulture);
         SelectedPoint = point;
         StatusText = string.Format(
             Loc.T("Vision.StatusPixelPointCapturedFormat", "已采集像素点 P{0}: ({1:F3}, {2:F3})"),
@@ -177,7 +178,7 @@ public sealed class CalibrationWorkbenchViewModel : ObservableObject
             FitMode      = ImageFitMode.FitWidth;
             StatusText   = string.Format(
                 Loc.T("Vision.StatusImageLoadedFormat", "已加载图像 {0}"),
-                System.IO.Path.GetFileName(path));
+                Path.GetFileName(path));
         }
         catch (Exception ex)
         {
@@ -258,12 +259,12 @@ public sealed class CalibrationWorkbenchViewModel : ObservableObject
         var lines = new[] { "Index,PixelX,PixelY,WorldX,WorldY" }
             .Concat(Points.Select(point => string.Join(",",
                 point.Index,
-                point.PixelX.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                point.PixelY.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                point.WorldX.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                point.WorldY.ToString(System.Globalization.CultureInfo.InvariantCulture))));
-        System.IO.File.WriteAllLines(path, lines);
-        StatusText = string.Format(Loc.T("Vision.StatusCalibrationPointsSavedFormat", "已保存标定点 {0}"), System.IO.Path.GetFileName(path));
+                point.PixelX.ToString(CultureInfo.InvariantCulture),
+                point.PixelY.ToString(CultureInfo.InvariantCulture),
+                point.WorldX.ToString(CultureInfo.InvariantCulture),
+                point.WorldY.ToString(CultureInfo.InvariantCulture))));
+        File.WriteAllLines(path, lines);
+        StatusText = string.Format(Loc.T("Vision.StatusCalibrationPointsSavedFormat", "已保存标定点 {0}"), Path.GetFileName(path));
     }
 
     private void LoadPoints()
@@ -273,7 +274,7 @@ public sealed class CalibrationWorkbenchViewModel : ObservableObject
         // Loading replaces the whole table rather than appending to it.
         Points.Clear();
         // Skip(1) drops the header row that SavePoints writes.
-        foreach (var line in System.IO.File.ReadLines(path).Skip(1))
+        foreach (var line in File.ReadLines(path).Skip(1))
         {
             var parts = line.Split(',', StringSplitOptions.TrimEntries);
             // Lines with fewer than five fields are skipped. The file's Index column is ignored
@@ -296,8 +297,8 @@ public sealed class CalibrationWorkbenchViewModel : ObservableObject
     {
         // The pair inside a point is joined by ',' and points are joined by ';', for example
         // "PixelX=1.5,2;3,4.25". Invariant culture keeps ',' from showing up inside a number.
-        var pixelPoints = string.Join(";", Points.Select(point => point.PixelX.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + point.PixelY.ToString(System.Globalization.CultureInfo.InvariantCulture)));
-        var worldPoints = string.Join(";", Points.Select(point => point.WorldX.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + point.WorldY.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+        var pixelPoints = string.Join(";", Points.Select(point => point.PixelX.ToString(CultureInfo.InvariantCulture) + "," + point.PixelY.ToString(CultureInfo.InvariantCulture)));
+        var worldPoints = string.Join(";", Points.Select(point => point.WorldX.ToString(CultureInfo.InvariantCulture) + "," + point.WorldY.ToString(CultureInfo.InvariantCulture)));
         Clipboard.SetText($"PixelPoints={pixelPoints}{Environment.NewLine}WorldPoints={worldPoints}");
         StatusText = Loc.T("Vision.StatusNodeParamsCopied", "已复制 NPointCalibration 节点参数。");
     }
@@ -330,7 +331,7 @@ public sealed class CalibrationWorkbenchViewModel : ObservableObject
     {
         // A field that cannot be parsed becomes 0, so a malformed coordinate loads as zero instead
         // of aborting the load.
-        return double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : 0;
+        return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : 0;
     }
 
     private static string FormatResult(NPointCalibrationResult result)
@@ -341,7 +342,7 @@ public sealed class CalibrationWorkbenchViewModel : ObservableObject
         var rotation = result.Rotation * 180.0 / Math.PI;
         // Only the top two rows of the matrix are printed; the last row is written as the fixed
         // affine row 0, 0, 1.
-        return string.Format(System.Globalization.CultureInfo.InvariantCulture, """
+        return string.Format(CultureInfo.InvariantCulture, """
 Success=True
 Error={0:F6}
 ScaleX={1:F6}

@@ -37,7 +37,7 @@ public sealed class TemplateEditorViewModel : ObservableObject
     private string _imagePath = string.Empty;
     private string _templatePath = string.Empty;
     private double _minScore = 0.7;
-    private string _statusText = SDM.UI.Foundation.Localization.Loc.T("Vision.StatusTemplateHint", "加载图像后，用矩形 ROI 框选模板区域。");
+    private string _statusText = Loc.T("Vision.StatusTemplateHint", "加载图像后，用矩形 ROI 框选模板区域。");
 
     public TemplateEditorViewModel(
         IImageCodec imageCodec,
@@ -234,7 +234,7 @@ public sealed class TemplateEditorViewModel : ObservableObject
     private async Task LoadImageAsync()
     {
         var fileName = ShowOpenFileDialog(
-            SDM.UI.Foundation.Localization.Loc.T("Vision.DialogSelectTemplateEditImage", "选择模板编辑图像"),
+            Loc.T("Vision.DialogSelectTemplateEditImage", "选择模板编辑图像"),
             "Image Files|*.bmp;*.png;*.jpg;*.jpeg;*.tif;*.tiff|All Files|*.*");
 
         if (fileName == null)
@@ -257,14 +257,14 @@ public sealed class TemplateEditorViewModel : ObservableObject
             SelectedRegion = null;
             Overlays.Clear();
             Matches.Clear();
-            StatusText = string.Format(SDM.UI.Foundation.Localization.Loc.T("Vision.StatusImageLoadedFormat", "已加载图像 {0}"), Path.GetFileName(fileName));
+            StatusText = string.Format(Loc.T("Vision.StatusImageLoadedFormat", "已加载图像 {0}"), Path.GetFileName(fileName));
             // Commands such as save and test depend on _sourceImage, which is a plain field with
             // no change notification, so a requery is forced here.
             CommandManager.InvalidateRequerySuggested();
         }
         catch (Exception ex)
         {
-            StatusText = string.Format(SDM.UI.Foundation.Localization.Loc.T("Vision.StatusImageLoadFailedFormat", "加载图像失败: {0}"), ex.Message);
+            StatusText = string.Format(Loc.T("Vision.StatusImageLoadFailedFormat", "加载图像失败: {0}"), ex.Message);
         }
     }
 
@@ -276,7 +276,7 @@ public sealed class TemplateEditorViewModel : ObservableObject
         }
 
         var fileName = _fileDialogService?.ShowSaveFileDialog(
-            SDM.UI.Foundation.Localization.Loc.T("Vision.DialogSaveTemplateImage", "保存模板图像"),
+            Loc.T("Vision.DialogSaveTemplateImage", "保存模板图像"),
             "PNG Image|*.png|BMP Image|*.bmp|JPEG Image|*.jpg|All Files|*.*",
             "template.png",
             null);
@@ -297,25 +297,25 @@ public sealed class TemplateEditorViewModel : ObservableObject
             using var cropped = _preprocessor.Crop(_sourceImage, region);
             await _imageCodec.SaveAsync(cropped, fileName);
             TemplatePath = fileName;
-            StatusText = string.Format(SDM.UI.Foundation.Localization.Loc.T("Vision.StatusTemplateSavedFormat", "模板已保存: {0}"), Path.GetFileName(fileName));
+            StatusText = string.Format(Loc.T("Vision.StatusTemplateSavedFormat", "模板已保存: {0}"), Path.GetFileName(fileName));
         }
         catch (Exception ex)
         {
-            StatusText = string.Format(SDM.UI.Foundation.Localization.Loc.T("Vision.StatusTemplateSaveFailedFormat", "保存模板失败: {0}"), ex.Message);
+            StatusText = string.Format(Loc.T("Vision.StatusTemplateSaveFailedFormat", "保存模板失败: {0}"), ex.Message);
         }
     }
 
     private void LoadTemplate()
     {
         var fileName = ShowOpenFileDialog(
-            SDM.UI.Foundation.Localization.Loc.T("Vision.DialogSelectTemplateImage", "选择模板图像"),
+            Loc.T("Vision.DialogSelectTemplateImage", "选择模板图像"),
             "Image Files|*.bmp;*.png;*.jpg;*.jpeg;*.tif;*.tiff|All Files|*.*");
 
         // A cancelled dialog leaves the previous template path and status untouched.
         if (fileName != null)
         {
             TemplatePath = fileName;
-            StatusText = string.Format(SDM.UI.Foundation.Localization.Loc.T("Vision.StatusTemplateSelectedFormat", "已选择模板 {0}"), Path.GetFileName(fileName));
+            StatusText = string.Format(Loc.T("Vision.StatusTemplateSelectedFormat", "已选择模板 {0}"), Path.GetFileName(fileName));
         }
     }
 
@@ -371,20 +371,20 @@ public sealed class TemplateEditorViewModel : ObservableObject
             // The status count comes from result.Count rather than the number of rows added, and
             // Success decides between the found and none-found messages.
             StatusText = result.Success
-                ? string.Format(SDM.UI.Foundation.Localization.Loc.T("Vision.StatusMatchDoneFormat", "匹配完成，找到 {0} 个目标。"), result.Count)
-                : SDM.UI.Foundation.Localization.Loc.T("Vision.StatusMatchNoneFound", "未找到满足阈值的匹配。");
+                ? string.Format(Loc.T("Vision.StatusMatchDoneFormat", "匹配完成，找到 {0} 个目标。"), result.Count)
+                : Loc.T("Vision.StatusMatchNoneFound", "未找到满足阈值的匹配。");
         }
         catch (Exception ex)
         {
-            StatusText = string.Format(SDM.UI.Foundation.Localization.Loc.T("Vision.StatusMatchFailedFormat", "匹配验证失败: {0}"), ex.Message);
+            StatusText = string.Format(Loc.T("Vision.StatusMatchFailedFormat", "匹配验证失败: {0}"), ex.Message);
         }
     }
 
     private void CopyNodePath()
     {
         // Copies the full path, not just the file name shown in the status text.
-        System.Windows.Clipboard.SetText(TemplatePath);
-        StatusText = SDM.UI.Foundation.Localization.Loc.T("Vision.StatusTemplatePathCopied", "已复制模板路径，可粘贴到 TemplateMatch 节点。");
+        Clipboard.SetText(TemplatePath);
+        StatusText = Loc.T("Vision.StatusTemplatePathCopied", "已复制模板路径，可粘贴到 TemplateMatch 节点。");
     }
 
     private void ClearRois(object? _)
