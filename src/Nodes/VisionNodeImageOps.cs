@@ -118,7 +118,7 @@ internal static class VisionNodeImageOps
         {
             for (var x = 1; x < w - 1; x++)
             {
-                var g = 0; var gy = 0;
+                var gx = 0; var gy = 0;
                 if (string.Equals(method, "Laplacian", StringComparison.OrdinalIgnoreCase))
                 {
                     var c = image.Data[y * w + x] * 4;
@@ -131,15 +131,15 @@ internal static class VisionNodeImageOps
                 // Prewitt weights the centre row and column by 1, Sobel by 2; any method name
                 // other than Laplacian or Prewitt falls through to Sobel.
                 var scale = string.Equals(method, "Prewitt", StringComparison.OrdinalIgnoreCase) ? 1 : 2;
-                g += -image.Data[(y - 1) * w + x - 1] + image.Data[(y - 1) * w + x + 1];
-                g += -scale * image.Data[y * w + x - 1] + scale * image.Data[y * w + x + 1];
-                g += -image.Data[(y + 1) * w + x - 1] + image.Data[(y + 1) * w + x + 1];
+                gx += -image.Data[(y - 1) * w + x - 1] + image.Data[(y - 1) * w + x + 1];
+                gx += -scale * image.Data[y * w + x - 1] + scale * image.Data[y * w + x + 1];
+                gx += -image.Data[(y + 1) * w + x - 1] + image.Data[(y + 1) * w + x + 1];
                 gy += -image.Data[(y - 1) * w + x - 1] - scale * image.Data[(y - 1) * w + x] - image.Data[(y - 1) * w + x + 1];
                 gy += image.Data[(y + 1) * w + x - 1] + scale * image.Data[(y + 1) * w + x] + image.Data[(y + 1) * w + x + 1];
                 // Gradient magnitude is capped at 255 before thresholding, so a threshold above
                 // 255 clears every pixel.
-                var value2 = (int)Math.Min(255d, Math.Sqrt(g * g + gy * gy));
-                dst.Data[y * w + x] = (byte)(value2 >= threshold ? value2 : 0);
+                var magnitude = (int)Math.Min(255d, Math.Sqrt(gx * gx + gy * gy));
+                dst.Data[y * w + x] = (byte)(magnitude >= threshold ? magnitude : 0);
             }
         }
         return dst;
